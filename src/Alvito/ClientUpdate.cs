@@ -35,12 +35,17 @@ namespace Alvito
 
     sealed class ClientUpdate : IDisposable
     {
-        const string Feed = "https://client-updates.example/updates/";
+        const string PublicFeed = "https://client-updates.example/updates/";
         const string PublicKeyResource = "Alvito.Client.UpdatePublicKey.xml";
         const string InstallerRegistryKey =
             @"Software\Microsoft\Windows\CurrentVersion\Uninstall\AlrevanEsports";
         const int ManifestLimit = 16384;
         const int InstallerLimit = 100 * 1024 * 1024;
+
+        static string Feed
+        {
+            get { return Environment.GetEnvironmentVariable("ALVITO_UPDATE_FEED") ?? PublicFeed; }
+        }
 
         internal async Task<UpdateRelease> CheckAsync()
         {

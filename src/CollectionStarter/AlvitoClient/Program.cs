@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -18,7 +19,10 @@ namespace Alvito {
           return;
         }
         try {
-          using (var app = new ClientWindow()) {
+          string lobby = Environment.GetEnvironmentVariable("ALVITO_LOBBY_ENDPOINT");
+          using (var app = lobby == null ? new ClientWindow() : new ClientWindow(Path.Combine(
+              Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlvitoTeam", "ClientData"),
+              new Uri(lobby), true)) {
             Application.Run(app);
           }
         } finally {
