@@ -152,7 +152,7 @@ namespace Microsoft.Web.WebView2.Core {
 
     // The page side: a fragment moves the page, an https address is a navigation that the page
     // starts, anything else is a web message that the page posts.
-    public void Act(string line) {
+    void Act(string line) {
       if (line.StartsWith("#", StringComparison.Ordinal)) OnUiThread(() => SetSource(Source.Split('#')[0] + line));
       else if (line.StartsWith("https://", StringComparison.Ordinal)) OnUiThread(() => Navigate(line));
       else PostAsPage(Source, line);
