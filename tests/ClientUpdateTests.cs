@@ -24,8 +24,6 @@ namespace Alvito.Tests {
       }
     }
 
-    static string Folder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName; }
-
     [Fact]
     public async Task CheckRefusesAnUnverifiedManifestAndAnEmptyFeed() {
       string forged = "{\"version\":\"2.0.0.0\",\"length\":16,\"sha256\":\"" + new string('a', 64) +
@@ -41,7 +39,7 @@ namespace Alvito.Tests {
     public async Task DownloadKeepsOnlyAnInstallerThatMatchesTheRelease() {
       byte[] installer = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
       service.Publish("2.0.0.0", installer);
-      string folder = Folder();
+      string folder = LobbyService.Folder();
       using (var updater = new ClientUpdate()) {
         UpdateRelease release = await updater.CheckAsync();
         Assert.Equal(new Version(2, 0, 0, 0), release.Version);
@@ -58,7 +56,7 @@ namespace Alvito.Tests {
     [Fact]
     public void InstalledOnlyAtTheUninstallKeysFolderWithItsUninstaller() {
       const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\AlrevanEsports";
-      string folder = Folder(), other = Folder();
+      string folder = LobbyService.Folder(), other = LobbyService.Folder();
       File.WriteAllBytes(Path.Combine(other, "Uninstall.exe"), new byte[1]);
       using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Uninstall)) key.SetValue("InstallLocation", folder + "/");
       try {

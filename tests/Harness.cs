@@ -22,8 +22,12 @@ namespace Alvito.Tests {
   public sealed class LobbyService : IDisposable {
     readonly Process process;
     public readonly string Address;
-    public readonly string Updates = Directory.CreateDirectory(
-      Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+    public readonly string Updates = Folder();
+
+    // A new empty folder under the temporary folder.
+    public static string Folder() {
+      return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+    }
 
     public LobbyService() {
       var free = new TcpListener(IPAddress.Loopback, 0);
@@ -62,7 +66,7 @@ namespace Alvito.Tests {
 
   // The page side of a stand-in CoreWebView2: posts as the page and reads what the client posts.
   sealed class Page {
-    const string Home = "https://app.alvito.example/index.html";
+    public const string Home = "https://app.alvito.example/index.html";
     readonly BlockingCollection<string> posted = new BlockingCollection<string>();
     public readonly CoreWebView2 Core;
 

@@ -7,21 +7,20 @@ using Xunit;
 namespace Alvito.Tests {
   [Collection("client")]
   public class LobbyBridgeTests : IDisposable {
-    const string Home = "https://app.alvito.example/index.html";
     readonly LobbyService service;
-    readonly string userData = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    readonly string userData = LobbyService.Folder();
     readonly List<LobbyBridge> bridges = new List<LobbyBridge>();
 
     public LobbyBridgeTests(LobbyService service) { this.service = service; }
 
     public void Dispose() {
       bridges.ForEach(bridge => bridge.Dispose());
-      if (Directory.Exists(userData)) Directory.Delete(userData, true);
+      Directory.Delete(userData, true);
     }
 
     Page Open(string fragment) {
       Page page = Page.AtApp(fragment);
-      bridges.Add(new LobbyBridge(page.Core, Home, userData, new Uri(service.Endpoint)));
+      bridges.Add(new LobbyBridge(page.Core, Page.Home, userData, new Uri(service.Endpoint)));
       return page;
     }
 
@@ -85,7 +84,7 @@ namespace Alvito.Tests {
       var remembered = Data(page.Next());
       Assert.Equal("kai", remembered["account"]);
       Assert.Equal("pw-1", remembered["password"]);
-      page.Core.PostAsPage(Home + "#lobby", "{\"id\":\"read\",\"op\":\"login-memory\",\"action\":\"read\"}");
+      page.Core.PostAsPage(Page.Home + "#lobby", "{\"id\":\"read\",\"op\":\"login-memory\",\"action\":\"read\"}");
       Assert.Equal("请在登录页管理保存的密码。", page.Next()["error"]);
       page.Post("{\"id\":\"forget\",\"op\":\"login-memory\",\"action\":\"forget\"}");
       Assert.Equal(true, page.Next()["ok"]);

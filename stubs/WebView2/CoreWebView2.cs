@@ -161,7 +161,7 @@ namespace Microsoft.Web.WebView2.Core {
     void ReadInput() {
       string line;
       while ((line = Console.In.ReadLine()) != null)
-        if (line.Trim().Length > 0) Act(line.Trim());
+        if ((line = line.Trim()).Length > 0) Act(line);
     }
 
     void SetSource(string uri) {
