@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -14,8 +15,6 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using static System.Net.Http.HttpCompletionOption;
-using DiagnosticsProcess = System.Diagnostics.Process;
-using DiagnosticsProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 
 namespace Alvito
 {
@@ -73,41 +72,41 @@ namespace Alvito
         {
             Dictionary<string, object> value =
                 new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
-            object object_version, object_length, object_sha256, object_signature;
+            object versionValue, lengthValue, sha256Value, signatureValue;
             Version version;
-            if (value == null || !value.TryGetValue("version", out object_version)
-                || !Version.TryParse(object_version as string, out version)
-                || version.Revision < 0 || version.ToString(4) != (string)object_version
-                || !value.TryGetValue("length", out object_length)
-                || !(object_length is int) || (int)object_length < 1
-                || (int)object_length > InstallerLimit
-                || !value.TryGetValue("sha256", out object_sha256)
-                || !(object_sha256 is string)
-                || !Regex.IsMatch((string)object_sha256, @"\A[0-9a-f]{64}\z")
-                || !value.TryGetValue("signature", out object_signature)
-                || !(object_signature is string))
+            if (value == null || !value.TryGetValue("version", out versionValue)
+                || !Version.TryParse(versionValue as string, out version)
+                || version.Revision < 0 || version.ToString(4) != (string)versionValue
+                || !value.TryGetValue("length", out lengthValue)
+                || !(lengthValue is int) || (int)lengthValue < 1
+                || (int)lengthValue > InstallerLimit
+                || !value.TryGetValue("sha256", out sha256Value)
+                || !(sha256Value is string)
+                || !Regex.IsMatch((string)sha256Value, @"\A[0-9a-f]{64}\z")
+                || !value.TryGetValue("signature", out signatureValue)
+                || !(signatureValue is string))
             {
                 throw new InvalidDataException("更新信息格式无效。");
             }
 
             string unsigned = version.ToString(4) + "\n" +
-                ((int)object_length).ToString(CultureInfo.InvariantCulture) + "\n" +
-                (string)object_sha256 + "\n";
-            using (Stream key_stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
+                ((int)lengthValue).ToString(CultureInfo.InvariantCulture) + "\n" +
+                (string)sha256Value + "\n";
+            using (Stream keyStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
                 PublicKeyResource))
-            using (StreamReader key_text = new StreamReader(key_stream))
+            using (StreamReader keyText = new StreamReader(keyStream))
             using (RSACng key = new RSACng())
             {
-                key.FromXmlString(key_text.ReadToEnd());
+                key.FromXmlString(keyText.ReadToEnd());
                 if (!key.VerifyData(Encoding.UTF8.GetBytes(unsigned),
-                    Convert.FromBase64String((string)object_signature),
+                    Convert.FromBase64String((string)signatureValue),
                     HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 {
                     throw new InvalidDataException("更新签名无法验证。");
                 }
             }
 
-            return new UpdateRelease(version, (int)object_length, (string)object_sha256);
+            return new UpdateRelease(version, (int)lengthValue, (string)sha256Value);
         }
 
         internal async Task<string> DownloadAsync(
@@ -168,10 +167,9 @@ namespace Alvito
 
         internal static bool IsInstalled(string folder)
         {
-            string installed;
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(InstallerRegistryKey))
             {
-                installed = key == null ? null : key.GetValue("InstallLocation") as string;
+                string installed = key == null ? null : key.GetValue("InstallLocation") as string;
                 return !string.IsNullOrWhiteSpace(installed) &&
                     string.Equals(installed.TrimEnd('\\', '/'),
                         folder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase) &&
@@ -181,8 +179,8 @@ namespace Alvito
 
         internal static void StartInstaller(string installer, string installFolder)
         {
-            using (DiagnosticsProcess current = DiagnosticsProcess.GetCurrentProcess())
-            using (DiagnosticsProcess process = DiagnosticsProcess.Start(new DiagnosticsProcessStartInfo(
+            using (Process current = Process.GetCurrentProcess())
+            using (Process process = Process.Start(new ProcessStartInfo(
                 installer,
                 "/S /LEYUUPDATEPID=" + current.Id.ToString(CultureInfo.InvariantCulture) +
                 " /D=" + installFolder)
