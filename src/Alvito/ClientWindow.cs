@@ -201,10 +201,10 @@ namespace Alvito
         {
             int preferredHeight = (int)Math.Round(108 * DeviceDpi / 96.0);
             int workAreaFit = Math.Min(workArea.Width / 16, workArea.Height / 9);
-            int litmusMargins = Math.Min((workArea.Width - 64) / 16, (workArea.Height - 48) / 9);
+            int marginFit = Math.Min((workArea.Width - 64) / 16, (workArea.Height - 48) / 9);
             int minimumUnits = Math.Max((minimum.Width + 15) / 16, (minimum.Height + 8) / 9);
             int heightUnits = Math.Min(Math.Min(preferredHeight, workAreaFit),
-                Math.Max(minimumUnits, litmusMargins));
+                Math.Max(minimumUnits, marginFit));
             return new Size(heightUnits * 16, heightUnits * 9);
         }
 
