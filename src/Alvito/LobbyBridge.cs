@@ -153,7 +153,7 @@ namespace Alvito {
           uri = "work/" + (encoded ? "command/" : "query/") + reference;
           method = HttpMethod.Post;
           saveFile = !encoded && reference == "exports"
-            && Value(request, "saveFile") is bool && (bool)Value(request, "saveFile") == true;
+            && Value(request, "saveFile") is bool && (bool)Value(request, "saveFile");
           break;
         default: throw new ArgumentException("客户端不支持该工作台操作。");
       }
@@ -223,16 +223,16 @@ namespace Alvito {
     private object ReadRememberedLogin() {
       if (!File.Exists(rememberedLoginPath)) return null;
       if (new FileInfo(rememberedLoginPath).Length > 8192) throw new InvalidDataException();
-      byte[] encrypted = ProtectedData.Unprotect(File.ReadAllBytes(rememberedLoginPath),
+      byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(rememberedLoginPath),
         null, DataProtectionScope.CurrentUser);
       try {
-        var saved = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(encrypted));
+        var saved = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(plain));
         return new {
           account = Value(saved, "account") as string,
           password = Value(saved, "password") as string
         };
       } finally {
-        Array.Clear(encrypted, 0, encrypted.Length);
+        Array.Clear(plain, 0, plain.Length);
       }
     }
 
