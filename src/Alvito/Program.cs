@@ -10,7 +10,6 @@ namespace Alvito {
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
 
-
       bool createdNew;
       using (var single = new Mutex(true, @"Local\Alvito.Client", out createdNew)) {
         if (!createdNew) {

@@ -81,12 +81,10 @@ namespace Alvito {
     async Task Write() {
       while (!stop.IsCancellationRequested) {
         byte[] outgoing = null;
-        bool locked = false;
-        try {
-          Monitor.Enter(gate, ref locked);
+        lock (gate) {
           if (mutePending) { mutePending = false; outgoing = Mute; }
           else if (sendQueue.Count > 0) outgoing = sendQueue.Dequeue();
-        } finally { if (locked) Monitor.Exit(gate); }
+        }
         if (outgoing == null) { await available.WaitAsync(stop.Token); continue; }
         await socket.SendAsync(new ArraySegment<byte>(outgoing), WebSocketMessageType.Binary, true, stop.Token);
       }
