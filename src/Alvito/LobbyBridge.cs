@@ -153,7 +153,7 @@ namespace Alvito {
           uri = "work/" + (encoded ? "command/" : "query/") + reference;
           method = HttpMethod.Post;
           saveFile = !encoded && reference == "exports"
-            && Value(request, "saveFile") is bool && (bool)Value(request, "saveFile");
+            && Equals(Value(request, "saveFile"), true);
           break;
         default: throw new ArgumentException("客户端不支持该工作台操作。");
       }
